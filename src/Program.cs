@@ -23,7 +23,9 @@ namespace WinTop
             // loop ends.
             using (Mutex mutex = new Mutex(true, MutexName, out createdNew))
             {
-                if (!createdNew)
+                // Mono's named mutexes stay inside one process, so a settings window that already
+                // has this title also marks a running instance.
+                if (!createdNew || NativeMethods.FindWindow(null, SettingsWindowTitle) != IntPtr.Zero)
                 {
                     // The running instance is found by window title, so this must match the Text
                     // set in SettingsForm. If no window is found, this instance exits without

@@ -12,7 +12,6 @@ namespace WinTop
         private const int Thickness = 3;
         private const int WsExTransparent = 0x00000020;
         private const int WsExToolWindow = 0x00000080;
-        private const int WsExTopmost = 0x00000008;
         private const int WsExNoActivate = 0x08000000;
         private IntPtr _target = IntPtr.Zero;
         private Rectangle _targetBounds = Rectangle.Empty;
@@ -21,6 +20,7 @@ namespace WinTop
         {
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
+            TopMost = true;
             StartPosition = FormStartPosition.Manual;
             // Same red as the switch's "on" state. The transparency key makes the window layered,
             // which click-through needs on Windows; the key color itself is never painted.
@@ -38,7 +38,7 @@ namespace WinTop
             get
             {
                 CreateParams cp = base.CreateParams;
-                cp.ExStyle |= WsExTransparent | WsExToolWindow | WsExTopmost | WsExNoActivate;
+                cp.ExStyle |= WsExTransparent | WsExToolWindow | WsExNoActivate;
                 return cp;
             }
         }

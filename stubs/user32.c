@@ -616,14 +616,15 @@ BOOL UnhookWinEvent(void *handle)
 /* Also the point where this thread's out-of-context hooks get the events that are pending. */
 void *GetForegroundWindow(void)
 {
-    struct pending events[256];
-    size_t n = 0;
+    struct pending *events = NULL;
+    size_t n = 0, size = 0;
     if (!enter()) return NULL;
     Window foreground = focused_toplevel(dpy);
     if (thread_hooks && !delivering) {
-        while (XPending(hook_dpy) && n < 255) {
+        while (XPending(hook_dpy)) {
             XEvent event;
             XNextEvent(hook_dpy, &event);
+            if (n == size) events = realloc(events, (size = size * 2 + 16) * sizeof *events);
             if (event.type == DestroyNotify) {
                 events[n++] = (struct pending){ EVENT_OBJECT_DESTROY, event.xdestroywindow.window, 0 };
             } else if (event.type == ConfigureNotify) {
@@ -631,6 +632,7 @@ void *GetForegroundWindow(void)
             }
         }
         if (foreground && foreground != last_foreground) {
+            if (n == size) events = realloc(events, (size = size * 2 + 16) * sizeof *events);
             events[n++] = (struct pending){ EVENT_SYSTEM_FOREGROUND, foreground, 0 };
         }
         last_foreground = foreground;
@@ -650,5 +652,6 @@ void *GetForegroundWindow(void)
         }
     }
     delivering = 0;
+    free(events);
     return (void *)foreground;
 }

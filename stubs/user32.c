@@ -245,34 +245,23 @@ uint32_t RegisterWindowMessageW(const WCHAR *name)
     return atom ? 0xC000 + (uint32_t)atom : 0;
 }
 
+/* WinTop looks windows up by title alone, so the class name is not matched. */
 void *FindWindowW(const WCHAR *class_name, const WCHAR *title)
 {
-    if (!enter()) return NULL;
-    char *want_class = class_name ? utf16_to_utf8(class_name) : NULL;
-    char *want_title = title ? utf16_to_utf8(title) : NULL;
+    (void)class_name;
+    if (!title || !enter()) return NULL;
+    char *want = utf16_to_utf8(title);
     Window r, parent, *children = NULL, found = 0;
     unsigned int count = 0;
     XQueryTree(dpy, root, &r, &parent, &children, &count);
     /* From the top of the stacking order down, as Windows searches its Z order. */
     for (unsigned int i = count; i-- > 0 && !found;) {
-        int match = 1;
-        if (want_title) {
-            char *have = window_title(dpy, children[i]);
-            match = have && strcmp(have, want_title) == 0;
-            free(have);
-        }
-        if (match && want_class) {
-            XClassHint hint = { NULL, NULL };
-            match = XGetClassHint(dpy, children[i], &hint) && hint.res_class &&
-                    strcmp(hint.res_class, want_class) == 0;
-            if (hint.res_name) XFree(hint.res_name);
-            if (hint.res_class) XFree(hint.res_class);
-        }
-        if (match) found = children[i];
+        char *have = window_title(dpy, children[i]);
+        if (have && strcmp(have, want) == 0) found = children[i];
+        free(have);
     }
     if (children) XFree(children);
-    free(want_class);
-    free(want_title);
+    free(want);
     leave();
     return (void *)found;
 }

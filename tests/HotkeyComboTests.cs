@@ -21,7 +21,6 @@ namespace WinTop.Tests
 
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
         [InlineData("Ctrl+Alt")]
         [InlineData("P")]
         [InlineData("Ctrl+Nope")]

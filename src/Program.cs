@@ -75,7 +75,9 @@ namespace WinTop
 
                     // Reading Handle creates the settings window while it stays hidden. This lets
                     // FindWindow and the show message reach it before it is ever displayed.
-                    _form = new SettingsForm(hotkeys, settings, tray.ShowFirstMinimizeTip); _form.LoadSettings(current); IntPtr settingsHandle = _form.Handle;
+                    _form = new SettingsForm(hotkeys, settings, tray.ShowFirstMinimizeTip);
+                    _form.LoadSettings(current);
+                    IntPtr settingsHandle = _form.Handle;
                     tray.ShowSettingsRequested += delegate { _form.ShowFromTray(); };
                     tray.ExitRequested += ExitApp;
                     tray.Show();

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace WinTop
@@ -203,10 +204,10 @@ namespace WinTop
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             // A 1px outline on the same half-pixel inset path, with an 8px radius to match the
             // window's rounded corners.
-            using (System.Drawing.Drawing2D.GraphicsPath path = RoundedGeometry.Create(
+            using (GraphicsPath path = RoundedGeometry.Create(
                 new RectangleF(0.5F, 0.5F, Width - 1F, Height - 1F), 8F))
             using (Pen pen = new Pen(Color.FromArgb(94, 94, 94)))
             {

@@ -15,7 +15,7 @@ namespace WinTop
         /// Asks for rounded corners through DWM. The call's result is ignored, so systems without
         /// this attribute keep square corners.
         /// </summary>
-        private const int DwmaWindowCornerPreference = 33;
+        private const int DwmwaWindowCornerPreference = 33;
         private const int DwmWindowCornerPreferenceRound = 2;
         private const int WmNcLButtonDown = 0x00A1;
         private const int HtCaption = 2;
@@ -198,7 +198,7 @@ namespace WinTop
             // corners.
             int preference = DwmWindowCornerPreferenceRound;
             NativeMethods.DwmSetWindowAttribute(Handle,
-                DwmaWindowCornerPreference, ref preference, sizeof(int));
+                DwmwaWindowCornerPreference, ref preference, sizeof(int));
         }
 
         protected override void OnPaint(PaintEventArgs e)
